@@ -87,7 +87,13 @@ namespace SauronEyePortal
             // materials and meshes to the owned lists, which are freed only in OnDestroy.
             if (visualRoot == null) MakeVisual();
             if (visualRoot != null) visualRoot.SetActive(SauronEyePortalPlugin.EyeEnabled.Value);
-            if (!SauronEyePortalPlugin.EyeEnabled.Value) return;
+            if (!SauronEyePortalPlugin.EyeEnabled.Value)
+            {
+                // The hidden eye leaves the portal as it was.
+                RestoreOriginalMesh();
+                RestorePortalParticleRenderers();
+                return;
+            }
 
             // Refresh the hide state once a second rather than walking the
             // portal hierarchy every frame.

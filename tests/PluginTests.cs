@@ -205,6 +205,14 @@ namespace SauronEyePortal.Tests
             Assert.All(own, r => Assert.False(r.enabled));
 
             Transform root = Part(portal, "SauronEye_BillboardRoot");
+            Setting<bool>("Eye", "EyeEnabled").Value = false;
+            Run(0.1f);
+            Assert.All(own, r => Assert.True(r.enabled));
+            Assert.False(root.gameObject.activeSelf);
+            Setting<bool>("Eye", "EyeEnabled").Value = true;
+            Run(1.1f);
+            Assert.All(own, r => Assert.False(r.enabled));
+
             portal.SetText("gate");
             Run(0.1f);
             Assert.All(own, r => Assert.True(r.enabled));
