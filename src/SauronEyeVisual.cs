@@ -503,9 +503,9 @@ namespace SauronEyePortal
                 emit.startSize = Mathf.Max(0.025f, eyeHeight * UnityEngine.Random.Range(0.13f, 0.25f));
                 // Native sprites already carry fire tints; the fallback gets
                 // a random red-to-yellow tint.
-                emit.startColor = (Color32)(usingNativeFlames
+                emit.startColor = usingNativeFlames
                     ? Color.white
-                    : Color.Lerp(new Color(1f, 0.10f, 0.01f, 0.88f), new Color(1f, 0.82f, 0.16f, 0.95f), UnityEngine.Random.value));
+                    : Color.Lerp(new Color(1f, 0.10f, 0.01f, 0.88f), new Color(1f, 0.82f, 0.16f, 0.95f), UnityEngine.Random.value);
                 flames.Emit(emit, 1);
             }
         }
