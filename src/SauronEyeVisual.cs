@@ -588,7 +588,7 @@ namespace SauronEyePortal
             {
                 haloMaterial.color = new Color(1f, 0.20f + 0.05f * heat, 0.02f, Mathf.Clamp01(0.26f * intensity * heat));
             }
-            if (pupilMaterial != null) pupilMaterial.color = new Color(1f, 1f, 1f, 1f);
+            if (pupilMaterial != null) pupilMaterial.color = Color.white;
             if (emberLight != null)
             {
                 emberLight.enabled = SauronEyePortalPlugin.EmberLightEnabled.Value;
